@@ -607,7 +607,7 @@ namespace PriviTix.Ultron
             // Once a strafe runs out, the next ranged option fires instead of rolling.
             if (State == UltronState.RangedCombat && Time.time >= strafeUntil) mustAttack = true;
 
-            Enter(d > MeleeRange ? UltronState.Approach : UltronState.MeleeCombat);
+            Enter(d > MeleeRange ? UltronState.Approach : UltronState.GroundCombat);
             // Speed ramps from half to full over the 6 m beyond melee reach. Between 85% of reach
             // and reach it stays at half speed. Example: speed 6, reach 3, 6 m away gives 4.5.
             float walk = d > MeleeRange * 0.85f ? Mathf.Lerp(spd * 0.5f, spd, Mathf.Clamp01((d - MeleeRange) / 6f)) : 0f;

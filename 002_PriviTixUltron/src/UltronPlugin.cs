@@ -212,7 +212,7 @@ namespace PriviTix.Ultron
             UltronBody.DisposeAll();
             UltronController.ClearRegistry();
             UltronSpawn.Clear();
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(harmony.Id);
             UltronFx.Release(); UltronAssets.Release(); UWorld.Clear(); Instance = null;
         }
     }

@@ -1,0 +1,57 @@
+// Plays the host for the tests: each launch starts the plug-ins afresh, as a new game process would,
+// in a config folder of the test's own, with the log captured.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Landfall.TABS.GameState;
+using ModdingForDummies.TABSSimp;
+using PriviTix.Donate;
+using PriviTix.Ultron;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Host
+{
+    internal const float Dt = 1f / 60f;
+    internal static StringWriter Output = new StringWriter();
+
+    internal static string NewConfigFolder() { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "privitix-" + Guid.NewGuid().ToString("N"))).FullName; }
+
+    internal static string ConfigFile(string guid) { return Path.Combine(Paths.ConfigPath, guid + ".cfg"); }
+
+    // Loads the plug-ins in the given folder (the tests' own output by default) with the given
+    // config folder (a new one by default).
+    internal static void Launch(string configFolder = null, string pluginFolder = null)
+    {
+        StandIn.Reset();
+        Chainloader.PluginInfos.Clear();
+        Mod.Factions.Clear();
+        // Static state that a new process would start without.
+        Static(typeof(DonatePlugin), "shownThisLaunch", false);
+        ((HashSet<string>)typeof(Log).GetField("warned", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+        Static(typeof(UltronHooks), "module", null);
+        ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
+        Localizer.m_locale = "en";
+        Localizer.m_font = null;
+        TMP_Settings.defaultFontAsset = null;
+        Output = new StringWriter();
+        Console.SetOut(Output);
+        Paths.ConfigPath = configFolder ?? NewConfigFolder();
+        Chainloader.Start(pluginFolder ?? AppContext.BaseDirectory);
+    }
+
+    static void Static(Type t, string field, object value) { t.GetField(field, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value); }
+
+    internal static void Run(float seconds)
+    {
+        for (float t = 0f; t < seconds - 1e-4f; t += Dt) StandIn.Frame(Dt);
+    }
+
+    internal static string Log { get { return Output.ToString(); } }
+}
