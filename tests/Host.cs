@@ -55,3 +55,41 @@ static class Host
 
     internal static string Log { get { return Output.ToString(); } }
 }
+
+// The battle map: ground, a main camera, units spawned through their blueprints, the game state.
+static class Map
+{
+    internal static void Load()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Battle");
+        var ground = new GameObject("Ground");
+        ground.transform.position = new Vector3(0f, -0.5f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+        camera.transform.position = new Vector3(0f, 12f, -20f);
+        camera.AddComponent<Camera>();
+    }
+
+    internal static Landfall.TABS.UnitBlueprint Blueprint(string faction, string unit)
+    {
+        foreach (UnitTemplate t in Mod.GetFaction(faction).Units) if (t.Name == unit) return t.internalObject;
+        return null;
+    }
+
+    internal static Landfall.TABS.Unit Spawn(Landfall.TABS.UnitBlueprint blueprint, Vector3 at, Team team)
+    {
+        Landfall.TABS.Unit u;
+        blueprint.Spawn(at, Quaternion.LookRotation(team == Team.Red ? Vector3.forward : Vector3.back), team, out u);
+        return u;
+    }
+
+    internal static Landfall.TABS.Unit Ultron(Vector3 at) { return Spawn(Blueprint("Marvel", "Ultron"), at, Team.Red); }
+    internal static Landfall.TABS.Unit Boxer(Vector3 at, Team team = Team.Blue) { return Spawn(Landfall.TABS.UnitBlueprint.GetBase("Boxer"), at, team); }
+
+    internal static void Battle(bool on)
+    {
+        var state = ServiceLocator.GetService<GameStateManager>();
+        if (on) state.EnterBattleState();
+        else state.EnterPlacementState();
+    }
+}
