@@ -576,11 +576,12 @@ internal sealed class UltronBody : MonoBehaviour
 
     internal void StartAirborne(float altitude)
     {
-        // Clamped to 9 world units, while FixedStep clamps the altitude to 9 * S.
+        // Clamped to 9 world units. The body starts that high in flight mode with no altitude
+        // requested, so it drops and lands.
         altitude = Mathf.Clamp(altitude, 0f, 9f);
         Position.y = groundY + altitude;
         airMode = altitude > 0.05f;
-        FlightAltitude = altitude;
+        FlightAltitude = 0f;
         VerticalSpeed = 0f;
         if (Built) { Pose(0f); FollowParts(true); }
     }

@@ -1521,9 +1521,9 @@ namespace PriviTix.Ultron
                     B.Pulse(1f, 0.1f);
                     return false;
                 }
-                // The slam window closes at 0.81 s, and the impact is forced at 0.8 s if the fists
-                // have not reached the ground by then.
-                if (T < 0.81f && !done)
+                // The slam lasts until the impact, which is forced at 0.8 s if the fists have not
+                // reached the ground by then.
+                if (!done)
                 {
                     float k = EaseIn((T - Wind) / Slam);
                     C.Aim(true, B.Local(Vector3.Lerp(new Vector3(-0.18f, 2.10f, 0.15f), new Vector3(-0.20f, 0.12f, 0.60f), k)), 1f);

@@ -46,7 +46,7 @@ public class HealthHandler : MonoBehaviour
 // parts fall.
 public class StandingHandler : MonoBehaviour
 {
-    const float Friction = 4f;
+    const float Friction = 10f;
     Landfall.TABS.Unit unit;
     Rigidbody hip;
     readonly List<Rigidbody> parts = new List<Rigidbody>();
@@ -124,7 +124,7 @@ namespace Landfall.TABS
     {
         static readonly Dictionary<string, UnitBlueprint> bases = new Dictionary<string, UnitBlueprint>
         {
-            { "Boxer", new UnitBlueprint { Name = "Boxer", health = 300f, cost = 100, m_props = new[] { Prefab("Boxing gloves") } } }
+            { "Boxer", new UnitBlueprint { Name = "Boxer", health = 1000f, cost = 100, m_props = new[] { Prefab("Boxing gloves") } } }
         };
 
         public string Name;

@@ -317,6 +317,8 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // Shapes closer than this touch: the searches below work in floats.
+        const float Touch = 1e-4f;
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
         static readonly HashSet<long> ignored = new HashSet<long>();
@@ -429,12 +431,12 @@ namespace UnityEngine
                     continue;
                 }
                 float low = Lowest(gap, 0f, dist);
-                if (gap(low) > 0f) continue;
+                if (gap(low) > Touch) continue;
                 float lo = 0f, hi = low;
                 for (int i = 0; i < 32; i++)
                 {
                     float mid = (lo + hi) * 0.5f;
-                    if (gap(mid) > 0f) lo = mid;
+                    if (gap(mid) > Touch) lo = mid;
                     else hi = mid;
                 }
                 Vector3 at = o + d * hi, n = s.Normal(at);
@@ -485,7 +487,7 @@ namespace UnityEngine
                 float len = ab.magnitude, along = len < 1e-6f ? 0f : Mathf.Clamp(Vector3.Dot(s.Mid - p0, ab / len), 0f, len);
                 if ((p0 + (len < 1e-6f ? Vector3.zero : ab / len * along) - s.Mid).magnitude > s.reach + r) continue;
                 Func<float, float> gap = t => s.Gap(p0 + ab * t);
-                if (gap(Lowest(gap, 0f, 1f)) <= r) results[n++] = c;
+                if (gap(Lowest(gap, 0f, 1f)) <= r + Touch) results[n++] = c;
             }
             return n;
         }

@@ -70,7 +70,8 @@ namespace UnityEngine
             }
         }
 
-        // Tests only: destroys every object and puts time, input and physics back to the start.
+        // Tests only: destroys every object and clears input, physics and the scene. Time keeps
+        // running, as in one process, so timers kept from before are in the past.
         public static void Reset()
         {
             foreach (GameObject g in objects.ToArray()) if (!g.destroyed && g.transform.parent == null) g.Gone();
@@ -79,8 +80,6 @@ namespace UnityEngine
             OpenedUrls.Clear();
             Input.pending.Clear();
             Input.down.Clear();
-            Time.time = Time.unscaledTime = fixedLeft = 0f;
-            Time.frameCount = 0;
             Physics.Reset();
             SceneManager.active = default(Scene);
         }
