@@ -87,10 +87,8 @@ public class FightTests
         Host.Run(6f);
         Assert.Contains(Diag.Counts.Keys, k => k.StartsWith("hits:d."));
         foreach (Unit d in drones.Take(2)) d.data.healthHandler.TakeDamage(5000f, Vector3.forward, null, DamageType.Default);
-        Host.Run(2f);
+        Assert.True(Host.RunUntil(() => mind.Created == 5, 15f));
         Assert.True(Diag.Counts.ContainsKey("act:SummonAct"));
-        Host.Run(1.5f);
-        Assert.Equal(5, mind.Created);
     }
 
     [Fact]

@@ -53,6 +53,17 @@ static class Host
         for (float t = 0f; t < seconds - 1e-4f; t += Dt) StandIn.Frame(Dt);
     }
 
+    // Frames until the condition holds, for at most the given time.
+    internal static bool RunUntil(Func<bool> done, float seconds)
+    {
+        for (float t = 0f; t < seconds; t += Dt)
+        {
+            if (done()) return true;
+            StandIn.Frame(Dt);
+        }
+        return done();
+    }
+
     internal static string Log { get { return Output.ToString(); } }
 }
 
