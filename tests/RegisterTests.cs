@@ -91,7 +91,7 @@ public class RegisterTests
             Host.Run(3f);
         }
         finally { types.Remove("ModdingForDummies.TABSSimp.Mod"); }
-        Assert.Single(Host.Log.Split('\n').Where(l => l.Contains("Ultron initialization failed: System.InvalidOperationException: ModdingForDummies TABSSimp.Mod not found.")));
+        Assert.Single(Host.Log.Split('\n'), l => l.Contains("Ultron initialization failed: System.InvalidOperationException: ModdingForDummies TABSSimp.Mod not found."));
         Assert.Empty(Mod.GetFaction("Marvel").Units);
     }
 
@@ -101,7 +101,7 @@ public class RegisterTests
         Host.Launch();
         PriviTix.Launcher.Instance.initialized = true;
         Host.Run(2.5f);
-        Assert.Single(Host.Log.Split('\n').Where(l => l.Contains("[Warning:PriviTix: Age of Ultron] Marvel faction not found yet; retrying.")));
+        Assert.Single(Host.Log.Split('\n'), l => l.Contains("[Warning:PriviTix: Age of Ultron] Marvel faction not found yet; retrying."));
         Mod.CreateFaction("Marvel", null);
         Host.Run(1.1f);
         Assert.Single(Mod.GetFaction("Marvel").Units);
@@ -127,7 +127,7 @@ public class RegisterTests
             Assert.False(UltronAssets.Ensure());
         }
         finally { harmony.UnpatchAll(harmony.Id); }
-        Assert.Single(Host.Log.Split('\n').Where(l => l.Contains("Ultron assets failed to load: System.IO.InvalidDataException: ULT3 header")));
+        Assert.Single(Host.Log.Split('\n'), l => l.Contains("Ultron assets failed to load: System.IO.InvalidDataException: ULT3 header"));
         Assert.Contains("Ultron initialization failed: System.InvalidOperationException: Ultron assets failed to load.", Host.Log);
     }
 }

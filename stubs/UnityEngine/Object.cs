@@ -64,7 +64,6 @@ namespace UnityEngine
         }
 
         public static Object FindObjectOfType(Type t) { return FindObjectsOfType(t).FirstOrDefault(); }
-        public static T FindObjectOfType<T>() where T : Object { return (T)FindObjectOfType(typeof(T)); }
         public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType(typeof(T)).Cast<T>().ToArray(); }
 
         // Runs when the object really goes: messages, then unregistering.
@@ -84,9 +83,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; private set; }
-        public GameObject gameObject { get { return this; } }
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] types)
         {
@@ -186,7 +182,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
 
         // Called once the component sits on its object.
         internal virtual void Attached() { }
@@ -196,7 +191,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
         public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) { return gameObject.GetComponentsInChildren(t, includeInactive); }
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentsInChildren<T>(includeInactive); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) { return gameObject.GetComponentInChildren<T>(includeInactive); }
         public Component GetComponentInParent(Type t) { return gameObject.GetComponentInParent(t); }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
 
@@ -297,10 +291,6 @@ namespace UnityEngine
 
         public Transform parent { get { return above; } set { SetParent(value, true); } }
         public Transform root { get { return above == null ? this : above.root; } }
-        public int childCount { get { return children.Count; } }
-        public Transform GetChild(int i) { return children[i]; }
-
-        public void SetParent(Transform p) { SetParent(p, true); }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -357,7 +347,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return lp; } set { lp = value; dirty = false; Changed(); } }
         public Quaternion localRotation { get { return lr; } set { lr = value; dirty = false; Changed(); } }
         public Vector3 localScale { get { return ls; } set { ls = value; dirty = false; Changed(); } }
-        public Vector3 localEulerAngles { get { return lr.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -371,11 +360,8 @@ namespace UnityEngine
             set { localRotation = above != null ? Quaternion.Inverse(above.rotation) * value : value; }
         }
 
-        public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
         public Vector3 lossyScale { get { Compute(); return ws; } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
 
         public Matrix4x4 localToWorldMatrix { get { Compute(); return l2w; } }
 
@@ -392,16 +378,12 @@ namespace UnityEngine
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-        public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         public bool IsChildOf(Transform p)
         {
             for (Transform t = this; t != null; t = t.above) if (t == p) return true;
             return false;
         }
-
-        public Transform Find(string n) { return children.FirstOrDefault(c => c.name == n); }
 
         internal override void Gone() { destroyed = true; }
     }

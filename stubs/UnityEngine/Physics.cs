@@ -7,10 +7,10 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+    public enum RigidbodyInterpolation { None = 0 }
+    public enum CollisionDetectionMode { Discrete = 0 }
 
     public struct RaycastHit
     {
@@ -160,26 +160,22 @@ namespace UnityEngine
 
     public sealed class SphereCollider : Collider
     {
-        Vector3 c;
         float r = 0.5f;
 
-        public Vector3 center { get { return c; } set { c = value; version++; } }
         public float radius { get { return r; } set { r = value; version++; } }
 
         internal override Shape Compute()
         {
-            Vector3 ls = transform.lossyScale, p = transform.TransformPoint(c);
+            Vector3 ls = transform.lossyScale, p = transform.position;
             return new Shape { a = p, b = p, radius = r * Mathf.Max(Mathf.Abs(ls.z), MaxAbs(ls.x, ls.y)) };
         }
     }
 
     public sealed class CapsuleCollider : Collider
     {
-        Vector3 c;
         float r = 0.5f, h = 2f;
         int dir = 1;
 
-        public Vector3 center { get { return c; } set { c = value; version++; } }
         public float radius { get { return r; } set { r = value; version++; } }
         public float height { get { return h; } set { h = value; version++; } }
         public int direction { get { return dir; } set { dir = value; version++; } }
@@ -190,7 +186,7 @@ namespace UnityEngine
             axis[dir] = 1f;
             float along = Mathf.Abs(ls[dir]), across = MaxAbs(ls[(dir + 1) % 3], ls[(dir + 2) % 3]);
             float radius = r * across, half = Mathf.Max(0f, h * along * 0.5f - radius);
-            Vector3 mid = transform.TransformPoint(c), w = transform.rotation * axis;
+            Vector3 mid = transform.position, w = transform.rotation * axis;
             return new Shape { a = mid - w * half, b = mid + w * half, radius = radius };
         }
     }
@@ -345,7 +341,6 @@ namespace UnityEngine
             else ignored.Remove(Pair(a, b));
         }
 
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { layerIgnore[a * 32 + b] = layerIgnore[b * 32 + a] = ignore; }
         public static bool GetIgnoreLayerCollision(int a, int b) { return layerIgnore[a * 32 + b]; }
 
         // ---------------------------------------------------------------- dynamics
@@ -465,14 +460,6 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             return Cast(origin, radius, direction, maxDistance, layerMask, q).ToArray();
-        }
-
-        // The nearest hit, as Physics.Raycast gives it.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(origin, 0f, direction, maxDistance, layerMask, q);
-            hit = hits.OrderBy(h => h.distance).FirstOrDefault();
-            return hits.Count > 0;
         }
 
         static int Overlap(Vector3 p0, Vector3 p1, float r, Collider[] results, int mask, QueryTriggerInteraction q)

@@ -8,9 +8,9 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum FilterMode { Point = 0, Trilinear = 2 }
+    public enum SpriteMeshType { FullRect = 0 }
+    public enum SkinQuality { Auto = 0, Bone2 = 2, Bone4 = 4 }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0 }
 
     public struct BoneWeight
@@ -99,7 +99,6 @@ namespace UnityEngine
         public void SetColor(string name, Color c) { SetColor(Shader.PropertyToID(name), c); }
         public void SetColor(int id, Color c) { colors[id] = c; }
         public Color GetColor(string name) { Color c; colors.TryGetValue(Shader.PropertyToID(name), out c); return c; }
-        public void Clear() { colors.Clear(); }
     }
 
     public sealed class Material : Object
@@ -117,13 +116,11 @@ namespace UnityEngine
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; }
 
         public void SetFloat(string name, float v) { floats[name] = v; }
-        public float GetFloat(string name) { float v; floats.TryGetValue(name, out v); return v; }
         public void SetColor(string name, Color c) { colors[name] = c; }
         public Color GetColor(string name) { Color c; colors.TryGetValue(name, out c); return c; }
         public void SetTexture(string name, Texture t) { textures[name] = t; }
         public Texture GetTexture(string name) { Texture t; textures.TryGetValue(name, out t); return t; }
         public void EnableKeyword(string k) { keywords.Add(k); }
-        public bool IsKeywordEnabled(string k) { return keywords.Contains(k); }
     }
 
     public class Texture : Object
@@ -149,7 +146,6 @@ namespace UnityEngine
         }
 
         public void SetPixels32(Color32[] colors) { pixels = (Color32[])colors.Clone(); }
-        public Color32[] GetPixels32() { return (Color32[])pixels.Clone(); }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
         internal bool Decode(byte[] data)
