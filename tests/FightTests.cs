@@ -83,6 +83,7 @@ public class FightTests
         var drones = Object.FindObjectsOfType<Unit>().Where(u => u.unitBlueprint == droneBlueprint).ToList();
         Assert.Equal(3, drones.Count);
         Assert.All(drones, d => Assert.True(d.GetComponent<UltronBody>().Altitude > 4f));
+        Assert.All(drones, d => Assert.True(d.GetComponent<StrangeImmunity>()));
 
         Host.Run(6f);
         Assert.Contains(Diag.Counts.Keys, k => k.StartsWith("hits:d."));

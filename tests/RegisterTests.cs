@@ -73,6 +73,7 @@ public class RegisterTests
         Unit ultron = spawner.Spawned;
         Assert.Equal(new[] { true }, seen);
         Assert.True(ultron.GetComponent<UltronController>());
+        Assert.True(ultron.GetComponent<PriviTix.StrangeImmunity>());
         Assert.Equal(9000f, ultron.data.maxHealth);
         Assert.Equal(9000f, ultron.data.health);
         Assert.False(boxer.GetComponent<UltronBody>());

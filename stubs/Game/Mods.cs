@@ -81,4 +81,9 @@ namespace PriviTix
     {
         public bool Shock, Held;
     }
+
+    // The base plug-in's marker for synthetic units; Ultron adds it to its bodies.
+    public class StrangeImmunity : MonoBehaviour
+    {
+    }
 }
