@@ -35,7 +35,6 @@ static class Host
         // Static state that a new process would start without.
         Static(typeof(DonatePlugin), "shownThisLaunch", false);
         ((HashSet<string>)typeof(Log).GetField("warned", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
-        Static(typeof(UltronHooks), "module", null);
         ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
         Localizer.m_locale = "en";
         Localizer.m_font = null;

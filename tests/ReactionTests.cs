@@ -225,5 +225,10 @@ public class ReactionTests
         Host.Run(Host.Dt);
         Assert.Null(Harmony.GetPatchInfo(typeof(HealthHandler).GetMethod("TakeDamage"))?.Owners.FirstOrDefault(o => o == "gallevia.privitix.ultron"));
         Assert.False(UltronAssets.Mesh);
+
+        // Enabled again in the same process, it patches both hooks once more.
+        Host.Launch();
+        Host.Run(0.1f);
+        Assert.Contains("hooks 2/2.", Host.Log);
     }
 }

@@ -227,13 +227,15 @@ namespace PriviTix.Ultron
             fresh.Clear();
             // Inherited momentum is capped at 6 before it reaches any piece.
             Vector3 shove = Vector3.ClampMagnitude(vel, 6f);
+            // Close up, at most three skipped fragments leave a streak.
+            int streaks = 0;
             foreach (var f in frags)
             {
                 b.BonePose(f.Bone, out Vector3 fp, out Quaternion fr);
                 bool core = Array.IndexOf(coreNames, f.Name) >= 0;
                 if (wanted == 0 || (coreOnly && !core))
                 {
-                    if (camDist < 60f && fresh.Count < 3)
+                    if (camDist < 60f && streaks++ < 3)
                         UltronFx.Streak(fp, fp + UnityEngine.Random.onUnitSphere * 0.3f * b.S, 0.03f, 0.22f);
                     continue;
                 }

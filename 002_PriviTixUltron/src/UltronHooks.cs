@@ -29,6 +29,7 @@ namespace PriviTix.Ultron
     internal static class UltronHooks
     {
         private static ModuleBuilder module;
+        private static int gates;
 
         internal static int Install(Harmony h)
         {
@@ -39,9 +40,10 @@ namespace PriviTix.Ultron
             if (ps[0].ParameterType != typeof(float) || ps[1].ParameterType != typeof(Vector3) || !ps[3].ParameterType.IsEnum)
             { Log.WarnOnce("dmghook_sig", "Unexpected TakeDamage signature: no adaptation/stagger."); return 0; }
 
-            // The module is created once per process and reused.
+            // The module is created once per process and reused, so each Install names its gate type
+            // anew: a module holds a type name only once.
             if (module == null) module = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("PriviTix.Ultron.DamageGate"), AssemblyBuilderAccess.Run).DefineDynamicModule("DamageGate");
-            TypeBuilder tb = module.DefineType("UltronDamageGate", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+            TypeBuilder tb = module.DefineType("UltronDamageGate" + ++gates, TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
             // Harmony binds prefix arguments by name and type, so the generated method copies
             // TakeDamage's own parameter names. It takes the float, Vector3 and enum by reference.
             Type[] sig = { typeof(object), typeof(float).MakeByRefType(), typeof(Vector3).MakeByRefType(), ps[2].ParameterType, ps[3].ParameterType.MakeByRefType() };

@@ -347,11 +347,12 @@ namespace PriviTix.Ultron
         {
             UltronController d = target;
             target = null;
-            // Removed before promotion, so the new primary is never counted as a drone. It stays
-            // removed if promotion fails.
+            // Removed before promotion, so the new primary is never counted as a drone. It goes
+            // back if promotion fails, so the final death shuts it down with the others.
             Drones.Remove(d);
             if (!d.PromoteToPrimary())
             {
+                Drones.Add(d);
                 FinalDeath("promotion failed");
                 return;
             }
