@@ -489,7 +489,7 @@ namespace PriviTix.Ultron
                     Vector3 dir = UWorld.Flat(off).normalized;
                     // Lighter units are pushed harder. Mass 60 or below gives 7.5, clamped to 1.2;
                     // mass 900 gives 0.5; from mass 3750 up the 0.12 floor holds.
-                    float push = Mathf.Clamp(450f / Mathf.Max(60f, u.Mass), 0.12f, 1.2f);
+                    float push = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, u.Mass), 0.12f, 1.2f);
                     u.Damage(dmg * f, dir, b.Source, 0, "deathblast");
                     u.Push((dir * (b.Primary ? 6f : 3.5f) + Vector3.up * 2.5f) * f * push, 9f);
                 }

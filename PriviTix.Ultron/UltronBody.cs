@@ -189,7 +189,7 @@ internal sealed class UltronBody : MonoBehaviour
         if (!UltronAssets.Ensure()) throw new InvalidOperationException("Ultron assets unavailable");
         // The rig is authored 1.9 units tall. A 3.8-tall unit gets S = 2, and every rig length
         // below is multiplied by it.
-        Self = u; Primary = primary; Height = height; S = height / 1.9f; u.Body = this;
+        Self = u; Primary = primary; Height = height; S = height / UltronAssets.ModelHeight; u.Body = this;
         string[] names = UltronAssets.Names;
         { Func<string,int> req = n => { int bp = UltronAssets.Bone(n);
             // Every bone the poses use must exist. A missing one throws before any object is

@@ -121,7 +121,7 @@ namespace PriviTix.Ultron
                 {
                     // Knockback scales inversely with mass: 450 gives 1, 60 or less is clamped to
                     // 1.2, and 3000 or more is clamped to 0.15.
-                    float r = Mathf.Clamp(450f / Mathf.Max(60f, target.Mass), 0.15f, 1.2f);
+                    float r = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, target.Mass), 0.15f, 1.2f);
                     target.Damage(damage, vel.normalized, owner, 0, dmgTag);
                     target.Push(vel.normalized * push * r + Vector3.up * push * 0.25f * r, 9f);
                     if (onHit != null) onHit(target, hp);

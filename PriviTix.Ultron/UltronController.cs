@@ -871,7 +871,7 @@ namespace PriviTix.Ultron
                 if (u == Self || !u.Alive || u.Team == Self.Team || !already.Add(u.Id)) continue;
                 // Lighter units are pushed harder. Example: mass 450 scales by 1, mass 100 by 4.5
                 // clamped to 1.3, and mass 4000 by 0.1125 raised to the 0.12 floor.
-                float imp = Mathf.Clamp(450f / Mathf.Max(60f, u.Mass), 0.12f, 1.3f);
+                float imp = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, u.Mass), 0.12f, 1.3f);
                 u.Damage(damage, push.normalized, Self, type, IsPrimary ? "melee" : "d.melee");
                 u.Push(push * imp, pushCap);
                 hits++;
@@ -1567,7 +1567,7 @@ namespace PriviTix.Ultron
                     RaycastHit h;
                     // The sight line starts 0.5 above the impact point.
                     if (UWorld.Blocked(c + Vector3.up * 0.5f, u.Chest, 0.05f, out h)) continue;
-                    float imp = Mathf.Clamp(450f / Mathf.Max(60f, u.Mass), 0.12f, 1.3f);
+                    float imp = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, u.Mass), 0.12f, 1.3f);
                     u.Damage(Cfg.PulseDamage.Value * C.DamageK * falloff, diff.normalized, C.Self, 2, "pulse");
                     u.Push((diff.normalized * 7f + Vector3.up * 4f) * falloff * imp, 10f);
                 }
@@ -1669,7 +1669,7 @@ namespace PriviTix.Ultron
                     thrown = true;
                     // Example: mass 90 gives 5, clamped to 1.2. The launch (12, 5) × 1.2 has
                     // magnitude 15.6 and is capped to 14.
-                    float lift = Mathf.Clamp(450f / Mathf.Max(60f, tgt.Mass), 0.35f, 1.2f);
+                    float lift = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, tgt.Mass), 0.35f, 1.2f);
                     Vector3 v = (B.Forward * 12f + Vector3.up * 5f) * lift;
                     foreach (Rigidbody rb in tgt.Bodies)
                         if (rb && !rb.isKinematic)
@@ -1833,7 +1833,7 @@ namespace PriviTix.Ultron
                             rammed = true;
                             hit.Add(tgt.Id);
                             Diag.Count("ram");
-                            float every = Mathf.Clamp(450f / Mathf.Max(60f, tgt.Mass), 0.12f, 1.3f);
+                            float every = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, tgt.Mass), 0.12f, 1.3f);
                             tgt.Damage(C.Melee(1.5f), face, C.Self, 2, "ram");
                             tgt.Push((face * 10f + Vector3.up * 3f) * every, 12f);
                             UltronFx.Flash(tgt.Chest, 0.45f * S, UltronFx.Hot, 0.15f);
