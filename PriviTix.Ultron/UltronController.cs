@@ -231,7 +231,7 @@ namespace PriviTix.Ultron
         /// Applies resistances and picks a knockdown or stagger reaction.
         /// Returns the damage that should actually be taken.
         /// </summary>
-        internal float OnDamaged(float damage, UnityEngine.Vector3 dir, int type, object damager = null)
+        internal float OnDamaged(float damage, Vector3 dir, int type, object damager = null)
         {
             // After death the damage passes through unchanged, with no dedupe, resistance or
             // reaction.
@@ -769,7 +769,7 @@ namespace PriviTix.Ultron
             // All three branches test the same roll r. With combo ready, a kick is picked only for
             // r in 0.55 to 0.6, so about 5% of the time. With combo on cooldown, kick takes every
             // r below 0.6.
-            if (Ready("grab") && r < 0.20f && UltronController.GrabAct.Eligible(target))
+            if (Ready("grab") && r < 0.20f && GrabAct.Eligible(target))
             {
                 Start(new GrabAct(this, target), UltronState.GrabThrow);
                 SetCd("grab", 9f);
@@ -1189,12 +1189,12 @@ namespace PriviTix.Ultron
                 if (tgt == null || !tgt.Alive) return true;
 
                 // Moving bodies are led.
-                UnityEngine.Vector3 aim = UltronController.Lead(tgt, B.ChestPoint, C.IsPrimary ? 40f : 34f);
+                Vector3 aim = Lead(tgt, B.ChestPoint, C.IsPrimary ? 40f : 34f);
                 B.DesiredFacing = UWorld.Flat(aim - B.Position);
                 B.LookAt = aim;
                 bool l = left;
-                UnityEngine.Vector3 sh = B.Shoulder(l);
-                UnityEngine.Vector3 dir = (aim - sh).normalized;
+                Vector3 sh = B.Shoulder(l);
+                Vector3 dir = (aim - sh).normalized;
                 // The firing arm rises over 0.15 s.
                 C.Aim(l, sh + dir * 0.82f * S, Mathf.Clamp01(T / 0.15f));
                 if (shots > 1)
@@ -1213,8 +1213,8 @@ namespace PriviTix.Ultron
                 if (T >= next && fired < shots)
                 {
                     if (orb) { orb.End(); orb = null; }
-                    UnityEngine.Vector3 muzzle = B.Fist(l);
-                    UnityEngine.RaycastHit blk;
+                    Vector3 muzzle = B.Fist(l);
+                    RaycastHit blk;
                     UWorld.Blocked(muzzle, aim, 0.05f, out blk);
                     // Bursts deal less per shot.
                     float dmg = Cfg.BlastDamage.Value * C.DamageK * (shots > 1 ? 0.55f : 1f);
@@ -1266,7 +1266,7 @@ namespace PriviTix.Ultron
 
                 // Timeline: the arm comes up over 0.35 s, the dot charges from 0.35 to 0.57 s, the
                 // ray fires at 0.57 s, and the shot ends at 0.85 s.
-                float k = UnityEngine.Mathf.Clamp01(t / 0.35f); k = k * k * (3f - 2f * k);
+                float k = Mathf.Clamp01(t / 0.35f); k = k * k * (3f - 2f * k);
                 C.Aim(false, shoulder + (aim - shoulder).normalized * 0.86f * B.S, k);
                 B.PointW = k;
                 B.PointAt = aim;
@@ -1297,9 +1297,9 @@ namespace PriviTix.Ultron
                 // The ray stops at the first enemy or piece of scenery it
                 // meets, nearest first.
                 RaycastHit[] ray = Physics.SphereCastAll(p0, 0.05f, dir, range, -1,
-                                                         UnityEngine.QueryTriggerInteraction.Ignore);
+                                                         QueryTriggerInteraction.Ignore);
                 // SphereCastAll returns hits in no set order.
-                System.Array.Sort(ray, (x, y) => x.distance.CompareTo(y.distance));
+                Array.Sort(ray, (x, y) => x.distance.CompareTo(y.distance));
                 foreach (RaycastHit rh in ray)
                 {
                     Collider c = rh.collider;
@@ -1364,7 +1364,7 @@ namespace PriviTix.Ultron
             {
                 // Walks slowly closer while the target is more than 10m away.
                 if (tgt == null || !tgt.Alive) return true;
-                UnityEngine.Vector3 dv = UWorld.Flat(tgt.Position - B.Position);
+                Vector3 dv = UWorld.Flat(tgt.Position - B.Position);
                 B.DesiredFacing = dv;
                 B.DesiredVelocity = dv.magnitude > 10f ? dv.normalized * 1.6f * S : Vector3.zero;
                 B.Twist = -12f;
@@ -1385,7 +1385,7 @@ namespace PriviTix.Ultron
         sealed class BeamAct : Act
         {
             readonly UUnit tgt;
-            Vector3 aim; UnityEngine.LineRenderer line; UltronCharge orb;
+            Vector3 aim; LineRenderer line; UltronCharge orb;
             float nextTick;
             const float Charge = 1.0f, Fire = 2f, Recover = 0.8f;
             const float Range = 26f;
@@ -1598,7 +1598,7 @@ namespace PriviTix.Ultron
                 if (u.Mass > Cfg.GrabMaxMass.Value || u.Height > 2.6f) return false;
                 // Enough of the body must be physically simulated to carry it.
                 int live = 0;
-                foreach (UnityEngine.Rigidbody rb in u.Bodies)
+                foreach (Rigidbody rb in u.Bodies)
                     if (rb && !rb.isKinematic) live++;
                 // Example: a unit with 11 rigidbodies needs 5 non-kinematic; any unit needs at
                 // least 3.
@@ -1690,7 +1690,7 @@ namespace PriviTix.Ultron
         sealed class SummonAct : Act
         {
             bool called;
-            UnityEngine.GameObject beacon;
+            GameObject beacon;
             public SummonAct(UltronController c) : base(c) { }
 
             protected override bool Step(float dt)
@@ -1801,8 +1801,8 @@ namespace PriviTix.Ultron
                             // blast damage.
                             nextShot = T + 0.7f;
                             bool l = UnityEngine.Random.value < 0.5f;
-                            UnityEngine.Vector3 m = B.Fist(l);
-                            UltronBolt.Fire(C.Self, m, (UltronController.Lead(tgt, m, 40f) - m).normalized,
+                            Vector3 m = B.Fist(l);
+                            UltronBolt.Fire(C.Self, m, (Lead(tgt, m, 40f) - m).normalized,
                                             40f, 45f, Cfg.BlastDamage.Value * C.DamageK * 0.8f, 4f, 0.20f);
                             UltronFx.Flash(m, 0.2f * S, UltronFx.Hot, 0.10f);
                         }

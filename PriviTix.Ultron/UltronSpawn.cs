@@ -28,7 +28,7 @@ namespace PriviTix.Ultron
                 .OrderByDescending(x => x.GetParameters().Length)
                 .FirstOrDefault(x => x.GetParameters().Any(p => p.IsOut));
             if (m == null) { Log.WarnOnce("spawnhook_m", "UnitBlueprint.Spawn(.., out Unit, ..) missing."); return 0; }
-            h.Patch(m, null, new HarmonyMethod(typeof(UltronSpawn).GetMethod("AfterSpawn", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)) { priority = Priority.Low });
+            h.Patch(m, null, new HarmonyMethod(typeof(UltronSpawn).GetMethod("AfterSpawn", BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Low });
             // The guard keeps PreCull from being subscribed twice.
             if (!camHooked) { Camera.onPreCull += PreCull; camHooked = true; }
             return 1;
