@@ -466,8 +466,7 @@ namespace PriviTix.Donate
             iconImage.sprite = Icon();
             iconImage.preserveAspect = true;
             LayoutElement ile = ic.gameObject.AddComponent<LayoutElement>();
-            float s = 48;
-            ile.minWidth = ile.minHeight = ile.preferredHeight = ile.preferredWidth = s;
+            ile.minWidth = ile.minHeight = ile.preferredHeight = ile.preferredWidth = 48;
 
             TextMeshProUGUI title = Label("Title", head, 26, Color.white, FontStyles.Bold, TextAlignmentOptions.Left, font);
             title.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1;

@@ -135,9 +135,9 @@ namespace PriviTix.Ultron
             pos += delta;
             orb.position = pos;
             trail.SetPosition(0, pos);
-            // A lerp factor of 1 returns prev, so the tail sits at the pre-move position plus 0.9
-            // units back. Trail length is this frame's travel plus 0.9.
-            trail.SetPosition(1, Vector3.Lerp(pos, prev, 1f));
+            // The tail sits 0.9 units behind the pre-move position, so the trail spans this frame's
+            // travel plus 0.9.
+            trail.SetPosition(1, prev);
         }
 
         private void Recycle()

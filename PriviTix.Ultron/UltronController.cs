@@ -1206,8 +1206,7 @@ namespace PriviTix.Ultron
                 // The charge orb gathers at the fist before the first shot.
                 if (fired == 0 && !orb)
                 {
-                    bool side = l;
-                    orb = UltronCharge.Make(() => B ? B.Fist(side) : Vector3.zero,
+                    orb = UltronCharge.Make(() => B ? B.Fist(l) : Vector3.zero,
                                             0.16f * S, charge);
                 }
                 if (T >= next && fired < shots)
@@ -1651,8 +1650,7 @@ namespace PriviTix.Ultron
                 Rigidbody main = tgt.Main;
                 if (main)
                 {
-                    Vector3 seat = kInt;
-                    Vector3 want = seat - main.position;
+                    Vector3 want = kInt - main.position;
                     foreach (Rigidbody rb in tgt.Bodies)
                         if (rb && !rb.isKinematic)
                         {
@@ -1678,7 +1676,7 @@ namespace PriviTix.Ultron
                     Diag.Count("throw");
                     UltronFx.Flash(kInt, 0.4f * S, UltronFx.Hot, 0.15f);
                 }
-                return age >= 1.05f || age > 1.6f;
+                return age >= 1.05f;
             }
         }
 

@@ -283,10 +283,9 @@ namespace PriviTix.Ultron
             // Locals are captured so the beam keeps its endpoints even after target is cleared or
             // replaced.
             UltronController dstState = target;
-            Vector3 from0 = f;
             pulse = UltronTransferPulse.Make(
-                () => from0,
-                () => dstState && dstState.Body ? dstState.Body.ChestPoint : from0,
+                () => f,
+                () => dstState && dstState.Body ? dstState.Body.ChestPoint : f,
                 travel);
             Log.Info("ULTRON mind " + Id + " transfer " + (TransfersUsed + 1) + "/" + Cfg.MaxTransfers.Value +
                 " -> drone " + target.Self.Id + " (" + Mathf.Sqrt(bestD).ToString("0.0") + " m, retry=" + retried + ")");
