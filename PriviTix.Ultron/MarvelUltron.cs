@@ -268,14 +268,14 @@ namespace PriviTix.Ultron
         {
             UWorld.UnitsIn(c, 4.5f, nearUnits);
             nearCols.Clear();
-            int wave = 0;
+            int counted = 0;
             foreach (var u in nearUnits)
             {
                 if (!u.Alive) continue;
                 if (u.Body && u.Body.Shattered) continue;
                 // At most ten units count; dead or shattered ones are skipped without using up the
                 // count.
-                if (wave++ >= 10) break;
+                if (counted++ >= 10) break;
                 nearCols.AddRange(u.Colliders);
             }
             foreach (var p in fresh)

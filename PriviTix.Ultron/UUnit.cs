@@ -190,14 +190,14 @@ namespace PriviTix.Ultron
             {
                 float before = HealthValue;
                 Diag.Count("hits:" + tag);
-                DamageTagged(amount, direction, source, damageType);
+                DamageNative(amount, direction, source, damageType);
                 // Floored at 0, so a hit that leaves health higher adds nothing.
                 Diag.Add("dmg:" + tag, Mathf.Max(0f, before - HealthValue));
             }
-            else DamageTagged(amount, direction, source, damageType);
+            else DamageNative(amount, direction, source, damageType);
         }
 
-        private void DamageTagged(float amount, Vector3 direction, UUnit source, int damageType)
+        private void DamageNative(float amount, Vector3 direction, UUnit source, int damageType)
         {
             if (takeDamage == null)
             {

@@ -1639,18 +1639,18 @@ namespace PriviTix.Ultron
                 C.Stop();
                 float age = T - holdStart;
                 // Held in front of the chest, then brought up and over for the launch.
-                Vector3 kInt = age < 0.55f
+                Vector3 grip = age < 0.55f
                     ? B.Local(Vector3.Lerp(new Vector3(0f, 1.4f, 0.7f), new Vector3(0f, 2.25f, 0.45f), Ease(age / 0.55f)))
                     : B.Local(Vector3.Lerp(new Vector3(0f, 2.25f, 0.45f), new Vector3(0f, 1.6f, 1f), Ease((age - 0.55f) / 0.2f)));
-                C.Aim(true, kInt - B.Right * 0.12f * S, 1f);
-                C.Aim(false, kInt + B.Right * 0.12f * S, 1f);
+                C.Aim(true, grip - B.Right * 0.12f * S, 1f);
+                C.Aim(false, grip + B.Right * 0.12f * S, 1f);
                 B.Lean = age < 0.55f ? -8f : 18f;
 
                 // Pull the target's bodies towards the hands.
                 Rigidbody main = tgt.Main;
                 if (main)
                 {
-                    Vector3 want = kInt - main.position;
+                    Vector3 want = grip - main.position;
                     foreach (Rigidbody rb in tgt.Bodies)
                         if (rb && !rb.isKinematic)
                         {
@@ -1674,7 +1674,7 @@ namespace PriviTix.Ultron
                             rb.velocity = Vector3.ClampMagnitude(v, 14f);
                     tgt.Damage(C.Melee(1.3f), B.Forward, C.Self, 2, "throw");
                     Diag.Count("throw");
-                    UltronFx.Flash(kInt, 0.4f * S, UltronFx.Hot, 0.15f);
+                    UltronFx.Flash(grip, 0.4f * S, UltronFx.Hot, 0.15f);
                 }
                 return age >= 1.05f;
             }
@@ -1831,9 +1831,9 @@ namespace PriviTix.Ultron
                             rammed = true;
                             hit.Add(tgt.Id);
                             Diag.Count("ram");
-                            float every = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, tgt.Mass), 0.12f, 1.3f);
+                            float imp = Mathf.Clamp(UltronBody.RefMass / Mathf.Max(60f, tgt.Mass), 0.12f, 1.3f);
                             tgt.Damage(C.Melee(1.5f), face, C.Self, 2, "ram");
-                            tgt.Push((face * 10f + Vector3.up * 3f) * every, 12f);
+                            tgt.Push((face * 10f + Vector3.up * 3f) * imp, 12f);
                             UltronFx.Flash(tgt.Chest, 0.45f * S, UltronFx.Hot, 0.15f);
                             // Bounces back off the target, then lands.
                             B.Knock(-face * 3f);

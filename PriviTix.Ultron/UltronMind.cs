@@ -228,12 +228,12 @@ namespace PriviTix.Ultron
             }
         }
 
-        internal void OnPrimaryDeath(UltronController body, Vector3 chest)
+        internal void OnPrimaryDeath(UltronController dying, Vector3 chest)
         {
-            if (State != MindState.Active || body != Primary) return;
+            if (State != MindState.Active || dying != Primary) return;
             // The lethal damage type is only credited to a hit taken within the last 0.35 s.
             lethalType = Time.time - LastHitTime < 0.35f ? LastHitType : -1;
-            origin = body;
+            origin = dying;
             // Primary is cleared before the limit check, so a dead primary is never reused.
             Primary = null;
             PendingSpawns = 0;
@@ -282,10 +282,10 @@ namespace PriviTix.Ultron
             if (pulse) UnityEngine.Object.Destroy(pulse.gameObject);
             // Locals are captured so the beam keeps its endpoints even after target is cleared or
             // replaced.
-            UltronController dstState = target;
+            UltronController host = target;
             pulse = UltronTransferPulse.Make(
                 () => f,
-                () => dstState && dstState.Body ? dstState.Body.ChestPoint : f,
+                () => host && host.Body ? host.Body.ChestPoint : f,
                 travel);
             Log.Info("ULTRON mind " + Id + " transfer " + (TransfersUsed + 1) + "/" + Cfg.MaxTransfers.Value +
                 " -> drone " + target.Self.Id + " (" + Mathf.Sqrt(bestD).ToString("0.0") + " m, retry=" + retried + ")");
@@ -311,8 +311,8 @@ namespace PriviTix.Ultron
                 target = null;
                 if (pulse) UnityEngine.Object.Destroy(pulse.gameObject);
                 pulse = null;
-                // Only one retry per death. Select2 marks it used.
-                if (!retried && Select2()) return;
+                // Only one retry per death. Reselect marks it used.
+                if (!retried && Reselect()) return;
                 FinalDeath("selected drone destroyed during transfer");
                 return;
             }
@@ -335,7 +335,7 @@ namespace PriviTix.Ultron
             if (reforming && Time.time >= reformUntil) Promote();
         }
 
-        private bool Select2()
+        private bool Reselect()
         {
             retried = true;
             return Select();
