@@ -1426,7 +1426,7 @@ namespace PriviTix.Ultron
                     if (!orb)
                         orb = UltronCharge.Make(() => B ? (B.Fist(true) + B.Fist(false)) * 0.5f : Vector3.zero,
                                                 0.30f * S, 1f);
-                    B.Pulse(Recover, 0.1f);
+                    B.Pulse(0.8f, 0.1f);
                     return false;
                 }
                 if (orb) { orb.End(); orb = null; }
