@@ -45,6 +45,20 @@ public class FightTests
         Assert.DoesNotContain(Diag.Counts.Keys, k => k.StartsWith("hits:d."));
     }
 
+    [Fact]
+    public void TheGroundPulseLandsAndEndsEvenWhenAFrameStepsPastItsForcedImpact()
+    {
+        Setup("[Drones]\nStartingDrones = 0\nTotalDronesPerBattle = 0\n");
+        Unit ultron = Map.Ultron(Vector3.zero);
+        foreach (float x in new[] { -1.5f, 0f, 1.5f }) Map.Boxer(new Vector3(x, 0f, 2.5f));
+        Host.Run(2.5f);
+        Map.Battle(true);
+        Assert.True(Host.RunUntil(() => Diag.Counts.ContainsKey("act:PulseAct"), 3f));
+        Host.Run(1.5f);
+        Assert.True(Diag.Counts.ContainsKey("pulse"));
+        Assert.NotEqual(UltronState.GroundPulse, ultron.GetComponent<UltronController>().State);
+    }
+
     [Theory]
     [InlineData(typeof(Effect_IceArrow), null)]
     [InlineData(typeof(WebStatus), "Held")]
