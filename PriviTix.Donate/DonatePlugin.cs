@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

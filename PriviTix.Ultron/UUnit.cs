@@ -1,6 +1,5 @@
 // A TABS unit, reached through reflection.
 using System;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 

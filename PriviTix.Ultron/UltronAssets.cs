@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Text;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace PriviTix.Ultron
