@@ -9,19 +9,19 @@ namespace PriviTix.Ultron
         /// <summary>
         /// Indexed in step with Names. Divide by Stopwatch.Frequency for seconds.
         /// </summary>
-        internal static readonly long[] Ticks = new long[6];
+        internal static readonly long[] Ticks = new long[Names.Length];
         internal static int Reflect;
 
         internal static bool PauseAI;
         internal static bool HideSkins;
         internal static bool NoHitboxes;
 
-        private static readonly long[] start = new long[6];
+        private static readonly long[] start = new long[Names.Length];
         /// <summary>
-        /// B and E must pair per index. A nested B on the same index overwrites the start.
+        /// Begin and End must pair per index. A nested Begin on the same index overwrites the start.
         /// </summary>
-        internal static void B(int i) { start[i] = Stopwatch.GetTimestamp(); }
-        internal static void E(int i) { Ticks[i] += Stopwatch.GetTimestamp() - start[i]; }
+        internal static void Begin(int i) { start[i] = Stopwatch.GetTimestamp(); }
+        internal static void End(int i) { Ticks[i] += Stopwatch.GetTimestamp() - start[i]; }
 
         internal static void Reset()
         {

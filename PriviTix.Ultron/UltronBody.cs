@@ -600,7 +600,7 @@ internal sealed class UltronBody : MonoBehaviour
 
     private void FixedUpdate()
     {
-        Prof.B(1);
+        Prof.Begin(1);
         try
         {
             // The capsules are toggled only when the flag changes.
@@ -608,7 +608,7 @@ internal sealed class UltronBody : MonoBehaviour
             { partsOn = !Prof.NoHitboxes; foreach (Part p in parts) if (p.Shape) p.Shape.enabled = partsOn; }
             FixedStep();
         }
-        finally { Prof.E(1); }
+        finally { Prof.End(1); }
     }
     private void FixedStep()
     {
@@ -682,14 +682,14 @@ internal sealed class UltronBody : MonoBehaviour
 
     private void LateUpdate()
     {
-        Prof.B(2);
+        Prof.Begin(2);
         try
         {
             // Hidden skins skip the skinning pass; colliders and bone transforms keep updating.
             if (skin && skin.enabled == Prof.HideSkins) skin.enabled = !Prof.HideSkins;
             LateStep();
         }
-        finally { Prof.E(2); }
+        finally { Prof.End(2); }
     }
     private void LateStep()
     {

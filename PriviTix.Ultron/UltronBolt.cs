@@ -70,8 +70,8 @@ namespace PriviTix.Ultron
 
         private void Update()
         {
-            Prof.B(4);
-            try { Step(); } finally { Prof.E(4); }
+            Prof.Begin(4);
+            try { Step(); } finally { Prof.End(4); }
         }
 
         private void Step()

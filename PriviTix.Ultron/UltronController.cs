@@ -382,11 +382,11 @@ namespace PriviTix.Ultron
         void Update()
         {
             if (Prof.PauseAI) return;
-            Prof.B(0);
+            Prof.Begin(0);
             // StateTime is indexed by the enum value, so UltronState must keep to at most 16
             // members.
             try { UpdateAI(); if (IsPrimary && !dead) StateTime[(int)State] += Time.deltaTime; }
-            finally { Prof.E(0); }
+            finally { Prof.End(0); }
         }
         void UpdateAI()
         {

@@ -35,9 +35,9 @@ namespace PriviTix.Ultron
 
         private void Update()
         {
-            Prof.B(3);
+            Prof.Begin(3);
             try { UpdatePlugin(); }
-            finally { Prof.E(3); }
+            finally { Prof.End(3); }
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace PriviTix.Ultron
             if (wasBattle && !battle) Cleanup("battle ended");
             wasBattle = battle;
             UltronMind.TickAll();
-            if (battle) { Prof.B(5); UltronBoom.Tick(); UltronDebris.Tick(); Prof.E(5); }
+            if (battle) { Prof.Begin(5); UltronBoom.Tick(); UltronDebris.Tick(); Prof.End(5); }
             // The sweep runs every 2 unscaled seconds, independent of time scale.
             if (Time.unscaledTime >= nextSweep) { nextSweep = Time.unscaledTime + 2f; UltronMind.Sweep(); }
         }
