@@ -1739,7 +1739,7 @@ namespace PriviTix.Ultron
                 tgt = t;
                 side = UnityEngine.Random.value < 0.5f ? -1 : 1;
                 maxT = Cfg.FlightMaxTime.Value;
-                // Raised acceleration for flight; End puts it back to 14.
+                // Flight starts at a lower acceleration than on foot; End puts it back to 14.
                 c.Body.Accel = 10f;
             }
 
