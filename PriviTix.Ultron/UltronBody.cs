@@ -205,7 +205,7 @@ internal sealed class UltronBody : MonoBehaviour
         Pose3 ph = RestWorld(rHand);
         Pose3 pf = RestWorld(rFore);
         Quaternion inv = Quaternion.Inverse(ph.rotation);
-        Vector3 restTip = (UltronAssets.RestRot[rIndex] * UltronAssets.TipLocal.normalized);
+        Vector3 restTip = UltronAssets.RestRot[rIndex] * UltronAssets.TipLocal.normalized;
         Vector3 need = inv * (ph.position - pf.position).normalized;
         indexStraight = Quaternion.FromToRotation(restTip, need) * UltronAssets.RestRot[rIndex];
         { float m = 0f; foreach (Vector3 v in UltronAssets.Walk.Hips) m += v.y; meanHipsY = m / UltronAssets.Walk.Hips.Length; }
